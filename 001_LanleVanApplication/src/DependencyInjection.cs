@@ -37,6 +37,7 @@ public static class DependencyInjection
         services.AddScoped<DashboardService>();
         services.AddScoped<ReportCenterService>();
         services.AddScoped<ApiKeyService>();
+        services.AddScoped<BillingService>();
         return services;
     }
 }

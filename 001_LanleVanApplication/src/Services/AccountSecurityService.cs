@@ -59,8 +59,8 @@ public class AccountSecurityService(
     private async Task<Account> LoadAsync(ActorType type, Guid id, CancellationToken ct) =>
         type switch
         {
-            ActorType.Platform => await LoadPlatformAsync(id, ct),
-            ActorType.Company => await LoadCompanyAsync(id, ct),
+            ActorType.PlatformUser => await LoadPlatformAsync(id, ct),
+            ActorType.CompanyUser => await LoadCompanyAsync(id, ct),
             ActorType.Employee => await LoadEmployeeAsync(id, ct),
             _ => throw DomainException.Forbidden("غير مصرح لك بهذا الإجراء."),
         };
@@ -71,7 +71,7 @@ public class AccountSecurityService(
             ?? throw DomainException.NotFound("المستخدم");
         return new()
         {
-            Type = ActorType.Platform, Id = id, Name = u.FullName, Login = u.Email, Email = u.Email,
+            Type = ActorType.PlatformUser, Id = id, Name = u.FullName, Login = u.Email, Email = u.Email,
             PasswordHash = u.PasswordHash, IsPrimary = u.IsPrimary,
             GetSecret = () => u.TwoFactorSecret, SetSecret = v => u.TwoFactorSecret = v,
             GetEnabled = () => u.TwoFactorEnabled, SetEnabled = v => u.TwoFactorEnabled = v,
@@ -93,7 +93,7 @@ public class AccountSecurityService(
             ?? throw DomainException.NotFound("المستخدم");
         return new()
         {
-            Type = ActorType.Company, Id = id, Name = u.FullName, Login = u.Email, Email = u.Email,
+            Type = ActorType.CompanyUser, Id = id, Name = u.FullName, Login = u.Email, Email = u.Email,
             PasswordHash = u.PasswordHash, CompanyId = u.CompanyId,
             IsPrimary = u.Company.PrimaryUserId == u.Id,
             GetSecret = () => u.TwoFactorSecret, SetSecret = v => u.TwoFactorSecret = v,
@@ -132,14 +132,15 @@ public class AccountSecurityService(
     {
         var a = await LoadAsync(type, id, ct);
         return new(
-            type, id, a.Name, a.Login, a.Email, a.GetEnabled(), a.IsPrimary,
+            type, id, a.Name, a.Login, a.Email, a.GetEnabled(),
+            RecoveryCodesLeft: (a.GetCodes() ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Length,
+            IsPrimary: a.IsPrimary,
+            CanTransfer: type == ActorType.CompanyUser && a.IsPrimary,
             // A recovery EMAIL is offered only where the control exists.
-            a.GetRecoveryEmail is not null,
-            SmsConfigured: sms.IsConfigured,
             RecoveryEmail: a.GetRecoveryEmail?.Invoke(),
             RecoveryPhone: a.GetRecoveryPhone?.Invoke(),
             PhoneVerified: a.GetPhoneVerified?.Invoke() is not null,
-            CanChangeEmail: type == ActorType.Platform);
+            CanChangeEmail: type == ActorType.PlatformUser);
     }
 
     /// <summary>Has this person enabled 2FA?</summary>
@@ -346,7 +347,7 @@ public class AccountSecurityService(
 
         // Uniqueness is checked only within the table of the same account type; deleted company
         // users are ignored, so their addresses may be reused.
-        bool taken = type == ActorType.Platform
+        bool taken = type == ActorType.PlatformUser
             ? await db.PlatformUsers.AnyAsync(u => u.Email == newEmail, ct)
             : await db.CompanyUsers.IgnoreQueryFilters().AnyAsync(u => u.Email == newEmail && u.DeletedAt == null, ct);
         if (taken) throw DomainException.Conflict("email_taken", "هذا البريد مستخدم في حساب آخر.");
@@ -393,7 +394,7 @@ public class AccountSecurityService(
         var newEmail = t.Data;
         // Re-checked at confirm time: another account may have claimed it during
         // the 24h window. The token stays unused in that case.
-        bool taken = t.SubjectType == ActorType.Platform
+        bool taken = t.SubjectType == ActorType.PlatformUser
             ? await db.PlatformUsers.AnyAsync(u => u.Email == newEmail && u.Id != a.Id, ct)
             : await db.CompanyUsers.IgnoreQueryFilters().AnyAsync(u => u.Email == newEmail && u.DeletedAt == null && u.Id != a.Id, ct);
         if (taken) throw DomainException.Conflict("email_taken", "هذا البريد مستخدم في حساب آخر.");

@@ -77,7 +77,7 @@ public class AuthService(
     /// <summary>يحوّل ToPrincipal.</summary>
     public static AuthPrincipal ToPrincipal(CompanyUser user) => new(
         ActorType.CompanyUser, user.Id, user.CompanyId, user.FullName, user.Role.ToString(),
-        user.SecurityStamp, user.MustChangePassword, ForcePrivacyConsent: false,
+        user.SecurityStamp, user.MustChangePassword, NeedsPrivacyConsent: false,
         user.Company?.SetupCompleted ?? false, user.Company?.Code);
 
     /// <summary>
@@ -215,7 +215,7 @@ public class AuthService(
     public static AuthPrincipal ToPrincipal(Employee employee, Company company) => new(
         ActorType.Employee, employee.Id, employee.CompanyId, employee.FullName, employee.Role.ToString(),
         employee.SecurityStamp, employee.MustChangePassword,
-        ForcePrivacyConsent: employee.PrivacyConsentAt == null, company.SetupCompleted, company.Code);
+        NeedsPrivacyConsent: employee.PrivacyConsentAt == null, company.SetupCompleted, company.Code);
 
     /// <summary>
     /// يعالج LoginPlatformAsync.
@@ -243,7 +243,7 @@ public class AuthService(
     /// <summary>يحوّل ToPrincipal.</summary>
     public static AuthPrincipal ToPrincipal(PlatformUser user) => new(
         ActorType.PlatformUser, user.Id, null, user.FullName, user.Role.ToString(),
-        user.SecurityStamp, false, false, true);
+        user.SecurityStamp, false, false, true, null);
 
     /// <summary>
     /// يعالج GetPrincipalAsync.

@@ -129,8 +129,8 @@ public class CompanyService
         // Distinct so an employee late on more than one session counts once.
         var late = sessionsToday.Where(s => s.LateMinutes > 0).Select(s => s.EmployeeId).Distinct().Count();
         var absent = daysToday.Count(d => d.Status == DayStatus.Absent);
-        var pendingCorrections = await _db.AttendanceCorrectionRequests.CountAsync(r => r.Status == RequestStatus.Pending, ct);
-        var pendingLeaves = await _db.Leaves.CountAsync(l => l.Status == RequestStatus.Pending, ct);
+        var pendingCorrections = await _db.AttendanceCorrectionRequests.CountAsync(r => r.Status == CorrectionStatus.Pending, ct);
+        var pendingLeaves = await _db.Leaves.CountAsync(l => l.Status == LeaveStatus.Pending, ct);
         // A session with both a geofence violation and an out-of-window clock-in counts as one
         // exception.
         var exceptions = sessionsToday.Count(s => s.HasGeofenceViolation || s.OutsideShiftWindow);

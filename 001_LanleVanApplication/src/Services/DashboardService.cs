@@ -24,3 +24,8 @@ public record DashboardPerson(
     bool GeofenceViolation,
     bool Offline,
     Guid? SessionId);
+
+/// <summary>The live view of the current company's day.</summary>
+public class DashboardService
+{
+}

@@ -163,7 +163,7 @@ public class DayCloserService
                 // Precedence is holiday, then approved leave, then weekly off, and only then
                 // absent.
                 var status = hasHoliday ? DayStatus.Holiday
-                    : leave is not null ? DayStatus.Leave
+                    : leave is not null ? DayStatus.OnLeave
                     : offDays.Contains(date.DayOfWeek) ? DayStatus.WeeklyOff
                     : DayStatus.Absent;
 

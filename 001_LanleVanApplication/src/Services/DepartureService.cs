@@ -83,7 +83,7 @@ public class DepartureService
         // Only Pending requests can be reviewed; a second review of the same request is a
         // conflict.
         if (d.Status != LeaveStatus.Pending) throw DomainException.Conflict("validation", "هذا الطلب تمت مراجعته بالفعل.");
-        d.Status = approve ? LeaveStatus.Approved : LeaveStatus.Denied;
+        d.Status = approve ? LeaveStatus.Approved : LeaveStatus.Rejected;
         d.ReviewNote = Trim(note, 300);
         d.ReviewedAt = Now; d.ReviewedByUserId = _actor.Id; d.ReviewedByName = _actor.Name; d.ReviewedByActor = _actor.Type;
         _audit.Log("departure.review."+(approve ? "approve" : "deny"), "Departure", d.Id, null, d.Status.ToString());

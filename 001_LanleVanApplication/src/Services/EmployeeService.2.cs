@@ -206,7 +206,7 @@ public class EmployeeService
                 "وافقت الإدارة على جهازك الجديد. يمكنك تسجيل الدخول منه الآن.", "/Employee");
         }
 
-        _audit.Log(approve ? "device.approve" : "device.reject", nameof(Device), device.Id, newValues: new { device.EmployeeId });
+        _audit.Log(approve ? "device.approve" : "device.reject", nameof(Device), device.Id, after: new { device.EmployeeId });
         await _db.SaveChangesAsync(ct);
         // Pending notifications about this device are marked handled only after the review is
         // saved, so a failed save leaves them open.
@@ -250,7 +250,7 @@ public class EmployeeService
                 await AddAssignmentCoreAsync(employee.Id, groupId, effectiveFrom ?? DateOnly.FromDateTime(now), null, ct);
 
             _audit.Log("employee.create", nameof(Employee), employee.Id,
-                newValues: new { employee.EmployeeNumber, employee.FullName, employee.DepartmentId, employee.Role });
+                after: new { employee.EmployeeNumber, employee.FullName, employee.DepartmentId, employee.Role });
             await _db.SaveChangesAsync(ct);
             return new EmployeeCreated(employee, temp);
         }, ct);
@@ -283,7 +283,7 @@ public class EmployeeService
         if (status == EmployeeStatus.Terminated)
             employee.SecurityStamp = Guid.NewGuid().ToString("N");
         employee.UpdatedAt = Now;
-        _audit.Log("employee.status", nameof(Employee), employee.Id, newValues: new { Status = status });
+        _audit.Log("employee.status", nameof(Employee), employee.Id, after: new { Status = status });
         await _db.SaveChangesAsync(ct);
     }
 
@@ -309,7 +309,7 @@ public class EmployeeService
         // Rotating the security stamp makes existing tokens for this employee stop matching, in
         // addition to the Terminated status.
         employee.SecurityStamp = Guid.NewGuid().ToString("N");
-        _audit.Log("employee.delete", nameof(Employee), employee.Id, oldValues: new { employee.EmployeeNumber, employee.FullName });
+        _audit.Log("employee.delete", nameof(Employee), employee.Id, before: new { employee.EmployeeNumber, employee.FullName });
         await _db.SaveChangesAsync(ct);
     }
 
@@ -371,7 +371,7 @@ public class EmployeeService
         };
         _db.EmployeeAssignments.Add(assignment);
         _audit.Log("assignment.create", nameof(EmployeeAssignment), assignment.Id,
-            newValues: new { employeeId, accessGroupId, effectiveFrom, effectiveTo });
+            after: new { employeeId, accessGroupId, effectiveFrom, effectiveTo });
         return assignment;
     }
 
@@ -382,7 +382,7 @@ public class EmployeeService
         if (effectiveTo < assignment.EffectiveFrom)
             throw DomainException.Validation("تاريخ النهاية قبل تاريخ البداية.");
         _audit.Log("assignment.end", nameof(EmployeeAssignment), assignment.Id,
-            oldValues: new { assignment.EffectiveTo }, newValues: new { effectiveTo });
+            before: new { assignment.EffectiveTo }, after: new { effectiveTo });
         assignment.EffectiveTo = effectiveTo;
         assignment.UpdatedAt = Now;
         await _db.SaveChangesAsync(ct);
@@ -394,7 +394,7 @@ public class EmployeeService
                          ?? throw DomainException.NotFound("التعيين");
         _db.EmployeeAssignments.Remove(assignment);
         _audit.Log("assignment.delete", nameof(EmployeeAssignment), assignment.Id,
-            oldValues: new { assignment.EmployeeId, assignment.AccessGroupId, assignment.EffectiveFrom, assignment.EffectiveTo });
+            before: new { assignment.EmployeeId, assignment.AccessGroupId, assignment.EffectiveFrom, assignment.EffectiveTo });
         await _db.SaveChangesAsync(ct);
     }
 
@@ -527,7 +527,7 @@ public class EmployeeService
             }
         }
 
-        _audit.Log("employee.import", nameof(Employee), null, newValues: new { created, failed = results.Count - created });
+        _audit.Log("employee.import", nameof(Employee), null, after: new { created, failed = results.Count - created });
         await _db.SaveChangesAsync(ct);
         return new ImportResult(created, results.Count - created, results);
     }

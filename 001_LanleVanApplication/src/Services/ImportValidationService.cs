@@ -1,5 +1,4 @@
 using LanleVan.Application.Common;
-using LanleVan.Application.Interfaces;
 using LanleVan.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

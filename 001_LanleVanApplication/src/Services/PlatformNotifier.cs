@@ -34,7 +34,7 @@ public class PlatformNotifier
         if (_local.Value.Enabled) return;
 
         var ownerRows = await _db.PlatformUsers
-            .Where(u => u.IsActive && u.Role == PlatformUserRole.Owner)
+            .Where(u => u.IsActive && u.Role == Domain.Enums.PlatformRole.Owner)
             .OrderByDescending(u => u.IsPrimary)
             .Select(u => new { u.Email, u.Language })
             .ToListAsync(ct);

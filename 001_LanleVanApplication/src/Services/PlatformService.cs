@@ -110,15 +110,15 @@ public class PlatformService
         // This is kept as an unexecuted query so each count below runs as its own filtered COUNT
         // in the database instead of loading the rows.
         var days = _db.AttendanceDays.Where(d => d.CompanyId == companyId && d.BusinessDate >= start && d.BusinessDate <= end);
-        var present = await days.CountAsync(d => d.Status == AttendanceStatus.Present, ct);
-        var absent = await days.CountAsync(d => d.Status == AttendanceStatus.Absent, ct);
+        var present = await days.CountAsync(d => d.Status == DayStatus.Present, ct);
+        var absent = await days.CountAsync(d => d.Status == DayStatus.Absent, ct);
         // Late is counted independently of status, so a late day also appears in the present count
         // and the figures need not sum to the total.
         var late = await days.CountAsync(d => d.LateMinutes > 0, ct);
-        var onLeave = await days.CountAsync(d => d.Status == AttendanceStatus.OnLeave, ct);
-        var missing = await days.CountAsync(d => d.Status == AttendanceStatus.MissingClockOut, ct);
-        // The nullable sum yields null when no rows match; that becomes 0.
-        var worked = await days.SumAsync(d => d.WorkedMinutes, ct) ?? 0;
+        var onLeave = await days.CountAsync(d => d.Status == DayStatus.OnLeave, ct);
+        var missing = await days.CountAsync(d => d.Status == DayStatus.MissingClockOut, ct);
+        // The sum over no matching rows is 0.
+        var worked = await days.SumAsync(d => d.WorkedMinutes, ct);
         var recentDays = await days.Include(d => d.Employee).OrderByDescending(d => d.BusinessDate).ThenBy(d => d.Employee.EmployeeNumber).Take(100).ToListAsync(ct);
 
         var openSessions = await _db.AttendanceSessions.CountAsync(s => s.CompanyId == companyId && s.ClockOutAt == null, ct);
@@ -160,7 +160,7 @@ public class PlatformService
         if (company.Status == CompanyStatus.Suspended) company.Status = CompanyStatus.Active;
         company.UpdatedAt = now;
         _db.SubscriptionEvents.Add(new SubscriptionEvent { CompanyId = company.Id, Type = type, PlanId = plan.Id, PeriodStart = start, PeriodEnd = end, Amount = amount, Note = note, CreatedByPlatformUserId = _actor.Id, CreatedAt = now });
-        _audit.Log("subscription.activate", nameof(Company), company.Id, before, new { company.PlanId, company.SubscriptionEndsAt, months, amount, note }, impersonatedCompanyId: company.Id);
+        _audit.Log("subscription.activate", nameof(Company), company.Id, before, new { company.PlanId, company.SubscriptionEndsAt, months, amount, note }, companyId: company.Id);
         await _notifications.NotifyCompanyStaffAsync(company.Id, "subscription", "تم تفعيل الاشتراك",
             $"تم تفعيل باقة {plan.Name} حتى {end:yyyy-MM-dd}.", "/Admin/Subscription", ct);
         await _db.SaveChangesAsync(ct);
@@ -176,7 +176,7 @@ public class PlatformService
         company.UpdatedAt = Now;
         // Any status other than Active is logged as a Suspended event.
         _db.SubscriptionEvents.Add(new SubscriptionEvent { CompanyId = company.Id, Type = status == CompanyStatus.Active ? SubscriptionEventType.Resumed : SubscriptionEventType.Suspended, Note = note, CreatedByPlatformUserId = _actor.Id, CreatedAt = Now });
-        _audit.Log("company.status", nameof(Company), company.Id, new { before }, new { status, note }, impersonatedCompanyId: company.Id);
+        _audit.Log("company.status", nameof(Company), company.Id, new { before }, new { status, note }, companyId: company.Id);
         await _db.SaveChangesAsync(ct);
     }
 
@@ -189,7 +189,7 @@ public class PlatformService
         var basis = company.TrialEndsAt > Now ? company.TrialEndsAt : Now;
         company.TrialEndsAt = basis.AddDays(days);
         company.UpdatedAt = Now;
-        _audit.Log("subscription.extend_trial", nameof(Company), company.Id, new { TrialEndsAt = before }, new { company.TrialEndsAt }, impersonatedCompanyId: company.Id);
+        _audit.Log("subscription.extend_trial", nameof(Company), company.Id, new { TrialEndsAt = before }, new { company.TrialEndsAt }, companyId: company.Id);
         await _db.SaveChangesAsync(ct);
     }
 
@@ -199,7 +199,7 @@ public class PlatformService
         var company = await GetCompanyAsync(id: companyId, ct: ct);
         company.GracePeriodDays = days;
         company.UpdatedAt = Now;
-        _audit.Log("subscription.grace", nameof(Company), company.Id, null, new { days }, impersonatedCompanyId: company.Id);
+        _audit.Log("subscription.grace", nameof(Company), company.Id, null, new { days }, companyId: company.Id);
         await _db.SaveChangesAsync(ct);
     }
 
@@ -212,7 +212,7 @@ public class PlatformService
             .Where(u => u.CompanyId == companyId && u.IsActive && u.Role == CompanyUserRole.Admin)
             .OrderBy(u => u.CreatedAt).FirstOrDefaultAsync(ct)
             ?? throw DomainException.NotFound("مسؤول نشط للشركة");
-        _audit.Log("impersonation.start", nameof(Company), companyId, null, new { user.Email }, impersonatedCompanyId: companyId);
+        _audit.Log("impersonation.start", nameof(Company), companyId, null, new { user.Email }, companyId: companyId);
         await _db.SaveChangesAsync(ct);
         return user;
     }

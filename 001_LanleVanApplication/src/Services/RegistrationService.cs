@@ -89,7 +89,7 @@ public class RegistrationService
             Email = email,
             FullName = adminName,
             PasswordHash = _passwords.Hash(request.Password),
-            Role = CompanyUserRole.CompanyAdmin,
+            Role = CompanyUserRole.Admin,
             CreatedAt = now
         };
         company.PrimaryUserId = admin.Id;

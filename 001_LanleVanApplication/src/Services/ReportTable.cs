@@ -12,5 +12,5 @@ public record ReportTable(
     DateOnly To,
     List<string> Headers,
     List<List<object>> Rows,
-    List<(string Name, string Value)> Summary
+    List<(string Name, string Value)> Summaries
 );

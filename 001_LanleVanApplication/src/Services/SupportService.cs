@@ -1,0 +1,6 @@
+namespace LanleVan.Application.Services;
+
+/// <summary>A company user's messages to the platform.</summary>
+public class SupportService
+{
+}

@@ -1,0 +1,11 @@
+using LanleVan.Domain.Common;
+using LanleVan.Domain.Interfaces;
+
+namespace LanleVan.Domain.Entities;
+
+public class Department : Entity, ICompanyOwned, ISoftDeletable
+{
+    public Guid CompanyId { get; set; }
+    public string Name { get; set; } = "";
+    public DateTime? DeletedAt { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace LanleVan.Domain.Enums;
+
+public enum AccessState
+{
+    Trial,
+    Active,
+    Grace,
+    Expired,
+    Suspended,
+}

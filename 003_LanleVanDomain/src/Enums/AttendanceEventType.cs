@@ -1,0 +1,9 @@
+namespace LanleVan.Domain.Enums;
+
+public enum AttendanceEventType
+{
+    ClockIn,
+    ClockOut,
+    BreakStart,
+    BreakEnd,
+}

@@ -1,0 +1,9 @@
+namespace LanleVan.Domain.Enums;
+
+public enum AuthTokenPurpose
+{
+    EmailVerification,
+    PasswordReset,
+    EmailChange,
+    PhoneVerification,
+}

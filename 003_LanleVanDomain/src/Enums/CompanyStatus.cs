@@ -1,0 +1,9 @@
+namespace LanleVan.Domain.Enums;
+
+public enum CompanyStatus
+{
+    Active,
+    PendingActivation,
+    Suspended,
+    Closed,
+}

@@ -1,0 +1,13 @@
+namespace LanleVan.Domain.Enums;
+
+public enum DayStatus
+{
+    Present,
+    Partial,
+    Absent,
+    OnLeave,
+    Holiday,
+    WeeklyOff,
+    OpenShift,
+    MissingClockOut,
+}

@@ -1,0 +1,8 @@
+namespace LanleVan.Domain.Enums;
+
+public enum DeviceApproval
+{
+    Pending,
+    Approved,
+    Rejected,
+}

@@ -1,0 +1,7 @@
+namespace LanleVan.Domain.Enums;
+
+public enum EmployeeRole
+{
+    Employee,
+    Manager,
+}

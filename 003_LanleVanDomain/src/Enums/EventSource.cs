@@ -1,0 +1,9 @@
+namespace LanleVan.Domain.Enums;
+
+public enum EventSource
+{
+    Employee,
+    Manual,
+    Request,
+    System,
+}

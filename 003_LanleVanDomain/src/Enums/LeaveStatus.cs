@@ -1,0 +1,9 @@
+namespace LanleVan.Domain.Enums;
+
+public enum LeaveStatus
+{
+    Pending,
+    Approved,
+    Rejected,
+    Cancelled,
+}

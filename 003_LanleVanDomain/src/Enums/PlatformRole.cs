@@ -1,0 +1,7 @@
+namespace LanleVan.Domain.Enums;
+
+public enum PlatformRole
+{
+    Owner,
+    Support,
+}
