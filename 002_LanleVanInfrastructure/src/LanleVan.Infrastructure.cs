@@ -13,6 +13,7 @@ using LanleVan.Infrastructure.Security;
 using LanleVan.Infrastructure.Storage;
 using LanleVan.Infrastructure.Sync;
 using LanleVan.Infrastructure.Tenancy;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,6 +56,11 @@ public static class DependencyInjection
         // Session inactivity timeout (Auth:SessionIdleTimeoutMinutes, 0 = disabled).
         services.Configure<LanleVan.Application.Services.AuthOptions>(configuration.GetSection("Auth"));
         services.Configure<RegistrationOptions>(configuration.GetSection("Registration"));
+        services.Configure<SupportOptions>(configuration.GetSection("Support"));
+        services.AddSingleton<IAppUrls, AppUrls>();
+        // Data Protection keys live in the data folder, so protected secrets survive restarts.
+        services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataRoot, "keys")));
+        services.AddSingleton<ISecretProtector, SecretProtector>();
         services.TryAddSingleton<TimeProvider>(TimeProvider.System);
         services.AddMemoryCache();
 
@@ -115,7 +121,7 @@ public static class DependencyInjection
         if (!configuration.GetValue<bool>("Backup:Only"))
         {
             services.AddHostedService<EmailDispatcher>();
-            // SchedulerHostedService hosts DailyAbsenceSweepJob + MonthlySettlementJob (recurring jobs).
+            // SchedulerHostedService runs the day closer and the retention purges (recurring jobs).
             services.AddHostedService<SchedulerHostedService>();
             services.AddHostedService<LanleVan.Infrastructure.Persistence.ReplicaSyncService>();
             services.AddHostedService<LanleVan.Infrastructure.Sync.LocalSyncHostedService>();
