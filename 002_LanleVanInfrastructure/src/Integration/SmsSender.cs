@@ -31,6 +31,8 @@ public class SmsSender : ISmsSender
         {
             Content = JsonContent.Create(new { to = phone, from = o.Sender, text })
         };
+        // Buffered, so the post carries a Content-Length rather than a chunked body.
+        await request.Content.LoadIntoBufferAsync(ct);
         if (!string.IsNullOrEmpty(o.ApiKey)) request.Headers.Authorization = new("Bearer", o.ApiKey);
         try
         {

@@ -19,17 +19,20 @@ public class DatabaseInitializer
     private readonly AppDbContext _db;
     private readonly IPasswordService _passwords;
     private readonly IOptions<PlatformOptions> _platform;
+    private readonly IOptions<LocalOptions> _local;
     private readonly ILogger<DatabaseInitializer> _logger;
 
     public DatabaseInitializer(AppDbContext db, IPasswordService passwords, IOptions<PlatformOptions> platform,
-        ILogger<DatabaseInitializer> logger)
-    { _db = db; _passwords = passwords; _platform = platform; _logger = logger; }
+        IOptions<LocalOptions> local, ILogger<DatabaseInitializer> logger)
+    { _db = db; _passwords = passwords; _platform = platform; _local = local; _logger = logger; }
 
     public async Task InitializeAsync(CancellationToken ct)
     {
         await _db.Database.MigrateAsync(ct);
 
-        if (!await _db.Plans.AnyAsync(ct))
+        // The local edition takes its company's plan from the central pull; a seeded plan would hold
+        // the same unique code and refuse it.
+        if (!_local.Value.Enabled && !await _db.Plans.AnyAsync(ct))
             _db.Plans.Add(new Plan
             {
                 Code = "trial", Name = "الباقة التجريبية", MaxEmployees = 25, MaxLocations = 3,
