@@ -68,6 +68,8 @@ public class ClockTests : AttendanceFixture
     {
         App.Dispose();
         App = new(new() { ["Local:Enabled"] = "true" });
+        // A local edition seeds no plan of its own.
+        await App.Run<PlatformService>(null, p => p.SavePlanAsync(null, new("trial", "Trial", 25, 3, 30, 0, true, true), default));
         var ali = await ArrangeAsync();
         At(Start);
         await Refused("local_blocked", 403, () => ClockAsync(ali, ClockIn));
