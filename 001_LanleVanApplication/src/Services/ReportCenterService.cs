@@ -52,7 +52,8 @@ public class ReportCenterService
             throw DomainException.Validation("أقصى فترة للتقرير سنة واحدة.");
         }
 
-        var company = await _db.Companies.AsNoTracking().FirstAsync(c => c.Id == CompanyId, ct);
+        var companyId = CompanyId;
+        var company = await _db.Companies.AsNoTracking().FirstAsync(c => c.Id == companyId, ct);
         var tz = TimeZones.Find(company.TimeZone);
 
         // Clock times are stored in UTC and shown in the company's time zone; a missing time gives
