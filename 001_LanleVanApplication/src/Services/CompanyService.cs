@@ -32,7 +32,9 @@ public class CompanyService
 
     public async Task<Company> GetCurrentAsync(CancellationToken ct)
     {
-        return await _db.Companies.Include(c => c.Plan).FirstOrDefaultAsync(c => c.Id == CompanyId, ct)
+        // Read before the query: inside the expression EF would wrap the Forbidden refusal.
+        var id = CompanyId;
+        return await _db.Companies.Include(c => c.Plan).FirstOrDefaultAsync(c => c.Id == id, ct)
             ?? throw DomainException.NotFound("الشركة");
     }
 

@@ -1,0 +1,76 @@
+using LanleVan.Application.Services;
+using LanleVan.Domain.Entities;
+using LanleVan.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using static LanleVan.Tests.Jobs.Arrange;
+
+namespace LanleVan.Tests.Jobs;
+
+public sealed class CorrectionTests : JobTests
+{
+    Guid cid, emp;
+
+    async Task Start()
+    {
+        (cid, _) = await app.CompanyAsync();
+        emp = (await app.EmployeeAsync(cid)).Id;
+    }
+    Task<T> Cor<T>(Func<CorrectionService, Task<T>> call) => app.Run(cid, call);
+    Task Cor(Func<CorrectionService, Task> call) => app.Run(cid, call);
+    Task<AttendanceSession> Apply(int day, int from, int? to, string reason = "forgot") => app.CorrectAsync(cid, emp, day, from, to, reason);
+    Task<AttendanceCorrectionRequest> Submit(int day, int? from, int? to) =>
+        Cor(s => s.SubmitRequestAsync(emp, new(2026, 3, day), At(day, from), At(day, to), "was there", default));
+    Task Review(Guid id, bool approve) => Cor(s => s.ReviewRequestAsync(id, approve, "checked", default));
+    Task<AttendanceSession> Session(int day) => app.Db(db => db.AttendanceSessions.SingleAsync(s => s.BusinessDate == new DateOnly(2026, 3, day)));
+
+    [Fact]
+    public async Task Manual_correction_force_close_and_reviewed_requests()
+    {
+        await Start();
+        var done = await Apply(9, 6, 14);
+        Assert.Equal((SessionStatus.Completed, 480, true), (done.Status, done.WorkedMinutes, done.HasManualEdit));
+        Assert.Equal(DayStatus.Present, (await app.Db(db => db.AttendanceDays.SingleAsync())).Status);
+        var open = await Apply(10, 5, null);
+        await Cor(s => s.ForceCloseAsync(open.Id, At(10, 6)!.Value, "left early", default));
+        Assert.Equal(At(10, 6), (await Session(10)).ClockOutAt);
+
+        var approved = await Submit(8, 6, 15);
+        var rejected = await Submit(7, 6, 15);
+        Assert.Equal(2, (await Cor(s => s.ListRequestsAsync(CorrectionStatus.Pending, emp, 10, default))).Count);
+        await Review(approved.Id, true);
+        await Review(rejected.Id, false);
+        var day8 = await Session(8);
+        Assert.Equal((At(8, 6), At(8, 15)), (day8.ClockInAt, day8.ClockOutAt));
+        Assert.Equal(CorrectionStatus.Rejected, Assert.Single(await Cor(s => s.ListRequestsAsync(CorrectionStatus.Rejected, null, 10, default))).Status);
+        Assert.False(await app.Db(db => db.AttendanceSessions.AnyAsync(s => s.BusinessDate == new DateOnly(2026, 3, 7))));
+    }
+
+    [Fact]
+    public async Task Correction_rules_and_manager_override()
+    {
+        await Start();
+        await Refused("validation", () => Apply(9, 6, 14, "x"));
+        await Refused("validation", () => Apply(9, 14, 6));
+        await Refused("validation", () => Apply(11, 6, null));
+        await Apply(9, 6, null);
+        await Refused("open_session", () => Apply(8, 6, null));
+        var closed = await Apply(9, 6, 14);
+        await Refused("validation", () => Apply(9, 6, null));
+        await Refused("validation", () => Cor(s => s.ForceCloseAsync(closed.Id, At(9, 15)!.Value, "again", default)));
+
+        await Refused("validation", () => Submit(11, 6, 14));
+        await Refused("validation", () => Submit(9, null, null));
+        await Refused("validation", () => Cor(s => s.SubmitRequestAsync(emp, new(2026, 1, 8), null, At(9, 1), "late", default)));
+        var noClockIn = await Submit(5, null, 15);
+        await Refused("pending_exists", () => Submit(5, 6, 15));
+        await Refused("validation", () => Review(noClockIn.Id, true));
+
+        var request = await Submit(8, 6, 15);
+        await Review(request.Id, false);
+        await Refused("validation", () => Review(request.Id, false));
+        app.Actor.Type = ActorType.Manager;
+        await Review(request.Id, true);
+        var overridden = await app.Db(db => db.AttendanceCorrectionRequests.SingleAsync(r => r.Id == request.Id));
+        Assert.Equal((CorrectionStatus.Approved, "Admin acme"), (overridden.Status, overridden.OverriddenFrom));
+    }
+}
