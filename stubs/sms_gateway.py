@@ -11,20 +11,9 @@ log = os.path.join(os.path.dirname(os.path.abspath(__file__)), "sms_gateway.log"
 
 
 class Handler(BaseHTTPRequestHandler):
-    def body(self):
-        # SmsSender's JSON content has no length, so HttpClient sends it chunked.
-        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
-            return self.rfile.read(int(self.headers.get("Content-Length", 0)))
-        data = b""
-        while size := int(self.rfile.readline().split(b";")[0], 16):
-            data += self.rfile.read(size)
-            self.rfile.readline()
-        self.rfile.readline()
-        return data
-
     def do_POST(self):
         try:
-            message = json.loads(self.body())
+            message = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
         except ValueError:
             message = {}
         ok = isinstance(message, dict) and message.get("to") and message.get("text")

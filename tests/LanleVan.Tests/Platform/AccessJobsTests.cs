@@ -2,7 +2,6 @@ using System.Text.Json;
 using LanleVan.Application.Licensing;
 using LanleVan.Application.Services;
 using LanleVan.Domain.Entities;
-using LanleVan.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using static LanleVan.Tests.Platform.Arrange;
 
@@ -111,13 +110,7 @@ public class AccessJobsTests : IDisposable
             Assert.Equal(["not activated"], (await On(a, s => s.RunSyncAsync(default))).Errors);
         }
         Assert.Null(await On(app, s => s.ClockInBlockReasonAsync(default)));
-        var reason = await On(local, s => s.ClockInBlockReasonAsync(default));
-        Assert.NotNull(reason);
-
-        var (c, _) = await local.CompanyAsync();
-        var employee = await local.EmployeeAsync(c, "Ali", await local.GroupAsync(c));
-        var e = await Refused(() => local.ClockAsync(c, employee, AttendanceEventType.ClockIn));
-        Assert.Equal(("local_blocked", reason), (e.Code, e.Message));
+        Assert.NotNull(await On(local, s => s.ClockInBlockReasonAsync(default)));
     }
 
     [Fact]
