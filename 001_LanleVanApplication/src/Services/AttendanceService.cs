@@ -32,9 +32,10 @@ public class AttendanceService
     /// previous day's window (a night shift still running) belongs to that previous day; one that
     /// only the next day's window accepts (an early clock-in before midnight) to the next day.
     /// Without an assignment, Shift is an unsaved flexible stand-in, Window is null and the moment
-    /// is never outside it.
+    /// is never outside it. With <paramref name="calendarDay"/>, the local calendar day's schedule.
     /// </summary>
-    public async Task<ResolvedSchedule> ResolveScheduleAsync(Employee employee, Company company, DateTime utc, CancellationToken ct)
+    public async Task<ResolvedSchedule> ResolveScheduleAsync(Employee employee, Company company, DateTime utc, CancellationToken ct,
+        bool calendarDay = false)
     {
         var guess = TimeZones.LocalDate(utc, TimeZones.Find(company.TimeZone));
         DateOnly from = guess.AddDays(-2), to = guess.AddDays(2);
@@ -56,6 +57,7 @@ public class AttendanceService
 
         var today = On(guess);
         today = On(TimeZones.LocalDate(utc, today.TimeZone));
+        if (calendarDay) return today;
         var previous = On(today.BusinessDate.AddDays(-1));
         if (previous.Window is { } p && utc >= p.EarliestClockInUtc && utc < p.EndUtc) return previous;
         var next = On(today.BusinessDate.AddDays(1));
@@ -166,8 +168,7 @@ public class AttendanceService
     }
 
     /// <summary>
-    /// The open session and what the business day the moment belongs to expects (for a night
-    /// shift still running, the day it started).
+    /// The open session and what the employee's local calendar day expects.
     /// </summary>
     public async Task<EmployeeClockStatus> GetClockStatusAsync(Guid employeeId, CancellationToken ct)
     {
@@ -175,7 +176,7 @@ public class AttendanceService
             ?? throw DomainException.NotFound("الموظف");
         var company = await _db.Companies.FirstAsync(c => c.Id == CompanyId, ct);
         var open = await _db.AttendanceSessions.FirstOrDefaultAsync(s => s.EmployeeId == employeeId && s.ClockOutAt == null, ct);
-        var s = await ResolveScheduleAsync(employee, company, Now, ct);
+        var s = await ResolveScheduleAsync(employee, company, Now, ct, calendarDay: true);
         var date = s.BusinessDate;
         var holiday = await _db.Holidays.AnyAsync(h => h.FromDate <= date && h.ToDate >= date, ct);
         var leave = await _db.Leaves.AnyAsync(l => l.EmployeeId == employeeId && l.Status == LeaveStatus.Approved

@@ -103,7 +103,7 @@ public class ClockTests : AttendanceFixture
     }
 
     [Fact]
-    public async Task Clock_status_shows_the_open_session_and_the_day_a_night_shift_started()
+    public async Task Clock_status_and_the_day_a_night_shift_belongs_to()
     {
         var ali = await ArrangeAsync();
         var night = await App.Run<OrgService, AccessGroup>(Co, async o => await o.CreateAccessGroupAsync(new("Nights",
@@ -119,8 +119,11 @@ public class ClockTests : AttendanceFixture
 
         At(Start.AddHours(20));   // 05:00 the next day in Amman, inside the night shift
         s = await StatusAsync(nora);
-        Assert.Equal(("Night", Day, null), (s.TodayShiftName, s.LocalToday, s.OpenSession));
-        Assert.Equal(Start.AddHours(13), s.ScheduledStartUtc);
+        Assert.Equal(("Night", Day.AddDays(1), null), (s.TodayShiftName, s.LocalToday, s.OpenSession));
+        Assert.Equal(Start.AddHours(37), s.ScheduledStartUtc);
+        var r = await App.Run<AttendanceService, ResolvedSchedule>(Co, async a => await a.ResolveScheduleAsync(
+            s.Employee, s.Company, Start.AddHours(20), default));
+        Assert.Equal((Day, Start.AddHours(13)), (r.BusinessDate, r.Window?.StartUtc));
     }
 
     private Task<EmployeeClockStatus> StatusAsync(Guid employee) =>
