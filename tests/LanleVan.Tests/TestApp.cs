@@ -103,13 +103,19 @@ public sealed class TestApp : IDisposable
         var result = await Run<RegistrationService, RegisterResult>(null, r => r.RegisterAsync(
             new RegisterRequest("Acme " + code, code, "Admin " + code, $"admin@{code}.test", "Admin-pass-1", timeZone), default));
         // The link in the queued verification email, as the admin would open it.
-        var mail = await Db(db => db.OutboundEmails.Where(e => e.To == $"admin@{code}.test").OrderBy(e => e.CreatedAt).LastAsync());
-        var token = Uri.UnescapeDataString(mail.BodyText.Split("token=")[1].Split('\n')[0].Trim());
+        var token = await TokenSentTo($"admin@{code}.test");
         await Run<RegistrationService, LanleVan.Domain.Entities.CompanyUser>(null, r => r.VerifyEmailAsync(token, default));
         Actor.Type = ActorType.CompanyUser;
         Actor.Id = result.UserId;
         Actor.Name = "Admin " + code;
         return (result.CompanyId, result.UserId);
+    }
+
+    /// <summary>The token in the link of the newest email to the address.</summary>
+    public async Task<string> TokenSentTo(string to)
+    {
+        var mail = await Db(db => db.OutboundEmails.Where(e => e.To == to).OrderBy(e => e.CreatedAt).LastAsync());
+        return Uri.UnescapeDataString(mail.BodyText.Split("token=")[1].Split('\n')[0].Trim());
     }
 
     public void Dispose()

@@ -18,13 +18,6 @@ static class Arrange
 {
     public static async Task Refused(string code, Func<Task> call) => Assert.Equal(code, (await Assert.ThrowsAsync<DomainException>(call)).Code);
 
-    /// <summary>The token in the newest email's link (tests move the clock between sends).</summary>
-    public static async Task<string> TokenSentTo(this TestApp app, string to)
-    {
-        var mail = await app.Db(db => db.OutboundEmails.Where(e => e.To == to).OrderBy(e => e.CreatedAt).LastAsync());
-        return Uri.UnescapeDataString(mail.BodyText.Split("token=")[1].Split('\n')[0].Trim());
-    }
-
     public static void Tick(this TestApp app, int minutes = 1) => app.Clock.Now = app.Clock.Now.AddMinutes(minutes);
 
     public static Task<LoginResult> LoginAsync(this TestApp app, string password = "Admin-pass-1", string email = "admin@acme.test") =>
