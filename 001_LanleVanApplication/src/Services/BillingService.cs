@@ -81,8 +81,9 @@ public class BillingService(IAppDbContext db, ICurrentTenant tenant, AuditServic
 
         company.PlanId = plan.Id;
         company.SubscriptionEndsAt = newEnd;
-        // Only companies pending activation become active. Other statuses are left unchanged.
-        if (company.Status == CompanyStatus.PendingActivation) company.Status = CompanyStatus.Active;
+        // Companies pending activation or suspended become active, as the platform's activation
+        // does. Other statuses are left unchanged.
+        if (company.Status is CompanyStatus.PendingActivation or CompanyStatus.Suspended) company.Status = CompanyStatus.Active;
         company.UpdatedAt = now;
 
         db.SubscriptionEvents.Add(new SubscriptionEvent

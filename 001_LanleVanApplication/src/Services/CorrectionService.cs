@@ -46,11 +46,11 @@ public class CorrectionService
         var company = await _db.Companies.Include(c => c.Plan).FirstAsync(c => c.Id == CompanyId, ct);
         var reason = input.Reason.Trim();
 
-        // Only the earliest session of the business date is corrected; any later sessions for the
-        // same day are left unchanged.
+        // The session whose clock-in is the given one is corrected (ForceCloseAsync passes its own),
+        // otherwise the earliest of the business date; any other sessions of the day are left unchanged.
         var session = await _db.AttendanceSessions
             .Where(s => s.EmployeeId == employee.Id && s.BusinessDate == input.BusinessDate)
-            .OrderBy(s => s.ClockInAt).FirstOrDefaultAsync(ct);
+            .OrderBy(s => s.ClockInAt != input.ClockInUtc).ThenBy(s => s.ClockInAt).FirstOrDefaultAsync(ct);
 
         object? snap = null;
         if (session == null)
@@ -88,9 +88,6 @@ public class CorrectionService
         });
         if (input.ClockOutUtc is { } outUtc)
         {
-            // Any running break is cleared before closing, so the session cannot be closed in the
-            // middle of a break.
-            session.BreakStartedAt = null;
             AttendanceService.CloseSession(session, outUtc, SessionStatus.Completed);
             _db.AttendanceEvents.Add(new AttendanceEvent
             {
@@ -105,11 +102,12 @@ public class CorrectionService
             session.ClockOutAt = null;
             session.Status = SessionStatus.Open;
             session.OpenSessionKey = session.EmployeeId.ToString();
-            // With no clock-out the session is left open, so its status, open-session key and late
-            // minutes are reset here; an existing closed session never reaches this branch because
-            // of the earlier check.
-            session.LateMinutes = AttendanceService.ComputeLate(session, null);
+            // With no clock-out the session is left open, so its status and open-session key are
+            // reset here; an existing closed session never reaches this branch because of the
+            // earlier check.
         }
+        // The late minutes follow the corrected clock-in, whether the session is closed or left open.
+        session.LateMinutes = AttendanceService.ComputeLate(session, null);
         // Only the affected employee's day is recomputed (atomic session edit).
         await _attendance.RecomputeDayAsync(employee.Id, session.BusinessDate, ct);
         _audit.Log(source == EventSource.Request ? "attendance.correction_request.applied" : "attendance.manual_correction",
@@ -210,7 +208,7 @@ public class CorrectionService
         if (status.HasValue) q = q.Where(r => r.Status == status.Value);
         if (employeeId.HasValue) q = q.Where(r => r.EmployeeId == employeeId.Value);
         // With take equal to zero or less, no rows are returned.
-        return q.OrderByDescending(r => r.CreatedAt).Take(take).ToListAsync(ct);
+        return q.OrderByDescending(r => r.CreatedAt).Take(Math.Max(take, 0)).ToListAsync(ct);
     }
     /// <summary>Approve applies the corrected times (audited); reject records the reason.</summary>
     public async Task ReviewRequestAsync(Guid requestId, bool approve, string? note, CancellationToken ct)

@@ -455,11 +455,11 @@ public class EmployeeService
         var passwordCol = Col("password");
         var joinedCol = Col("joinedon");
 
-        // Departments and access groups are looked up by trimmed name ignoring case; two entries
-        // whose names differ only by case or surrounding spaces would make ToDictionary throw.
-        var departments = (await _db.Departments.ToListAsync(ct))
+        // Departments and access groups are looked up by trimmed name ignoring case; of two entries
+        // whose names differ only by case or surrounding spaces, the first is used.
+        var departments = (await _db.Departments.ToListAsync(ct)).DistinctBy(d => d.Name.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(d => d.Name.Trim(), d => d.Id, StringComparer.OrdinalIgnoreCase);
-        var groups = (await _db.AccessGroups.ToListAsync(ct))
+        var groups = (await _db.AccessGroups.ToListAsync(ct)).DistinctBy(g => g.Name.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Name.Trim(), g => g.Id, StringComparer.OrdinalIgnoreCase);
         var company = await _db.Companies.Include(c => c.Plan).FirstAsync(c => c.Id == CompanyId, ct);
 

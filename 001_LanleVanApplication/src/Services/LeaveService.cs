@@ -107,6 +107,7 @@ public class LeaveService
             Status = LeaveStatus.Approved,
             Note = Trim(note),
             ReviewedByUserId = _actor.Id,
+            ReviewedByName = _actor.Name,
             ReviewedAt = Now,
             CreatedAt = Now,
         };
@@ -163,6 +164,7 @@ public class LeaveService
 
         leave.Status = approve ? LeaveStatus.Approved : LeaveStatus.Rejected;
         leave.ReviewedByUserId = _actor.Id;
+        leave.ReviewedByName = _actor.Name;
         leave.ReviewedAt = Now;
         leave.ReviewNote = Trim(note);
         leave.UpdatedAt = Now;

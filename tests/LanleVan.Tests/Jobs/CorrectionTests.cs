@@ -13,7 +13,8 @@ public sealed class CorrectionTests : JobTests
     async Task Start()
     {
         (cid, _) = await app.CompanyAsync();
-        emp = (await app.EmployeeAsync(cid)).Id;
+        var group = await app.GroupAsync(cid);
+        emp = (await app.Run<EmployeeService, EmployeeCreated>(cid, s => s.CreateAsync(Input("Rami Haddad"), null, group.Id, new(2026, 3, 1), default))).Employee.Id;
     }
     Task<T> Cor<T>(Func<CorrectionService, Task<T>> call) => app.Run(cid, call);
     Task Cor(Func<CorrectionService, Task> call) => app.Run(cid, call);
@@ -27,16 +28,26 @@ public sealed class CorrectionTests : JobTests
     public async Task Manual_correction_force_close_and_reviewed_requests()
     {
         await Start();
+        await Apply(9, 7, null);
         var done = await Apply(9, 6, 14);
-        Assert.Equal((SessionStatus.Completed, 480, true), (done.Status, done.WorkedMinutes, done.HasManualEdit));
+        Assert.Equal((SessionStatus.Completed, 480, true, 0), (done.Status, done.WorkedMinutes, done.HasManualEdit, done.LateMinutes));
         Assert.Equal(DayStatus.Present, (await app.Db(db => db.AttendanceDays.SingleAsync())).Status);
-        var open = await Apply(10, 5, null);
-        await Cor(s => s.ForceCloseAsync(open.Id, At(10, 6)!.Value, "left early", default));
-        Assert.Equal(At(10, 6), (await Session(10)).ClockOutAt);
+        // A closed session at 03:00, then a clock-in at 07:00 with a break from 07:30, force-closed at 08:00.
+        await Apply(10, 3, 4);
+        Task Clock(AttendanceEventType type) => app.Run<AttendanceService>(cid, s =>
+            s.ClockAsync(emp, new(type, null, null, null, null, null, "web", null, null, null, null), default));
+        await Clock(AttendanceEventType.ClockIn);
+        app.Tick(30);
+        await Clock(AttendanceEventType.BreakStart);
+        var open = await app.Db(db => db.AttendanceSessions.SingleAsync(s => s.ClockOutAt == null));
+        await Cor(s => s.ForceCloseAsync(open.Id, At(10, 8)!.Value, "left early", default));
+        var forced = await app.Db(db => db.AttendanceSessions.SingleAsync(s => s.Id == open.Id));
+        Assert.Equal((At(10, 8), 30, 30), (forced.ClockOutAt, forced.BreakMinutes, forced.WorkedMinutes));
 
         var approved = await Submit(8, 6, 15);
         var rejected = await Submit(7, 6, 15);
         Assert.Equal(2, (await Cor(s => s.ListRequestsAsync(CorrectionStatus.Pending, emp, 10, default))).Count);
+        Assert.Empty(await Cor(s => s.ListRequestsAsync(null, null, -1, default)));
         await Review(approved.Id, true);
         await Review(rejected.Id, false);
         var day8 = await Session(8);

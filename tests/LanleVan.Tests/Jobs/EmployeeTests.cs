@@ -68,6 +68,7 @@ public sealed class EmployeeTests : JobTests
     {
         (cid, _) = await app.CompanyAsync();
         await app.Run<OrgService, Department>(cid, s => s.CreateDepartmentAsync("Sales", default));
+        await app.Run<OrgService, Department>(cid, s => s.CreateDepartmentAsync("SALES", default));
         var plan = await app.Run<PlatformService, Plan>(null, s => s.SavePlanAsync(null, new("tiny", "Tiny", 2, 1, 30, 5m, true, false), default));
         await app.Run<PlatformService>(null, s => s.ActivateAsync(cid, plan.Id, 1, null, null, default));
 

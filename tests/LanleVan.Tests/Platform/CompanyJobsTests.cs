@@ -174,6 +174,7 @@ public class CompanyJobsTests : IDisposable
         foreach (var kind in Enum.GetValues<ReportKind>()) counts.Add((await Build(kind)).Rows.Count);
         // Attendance, Absence, Late, Leaves, Full, EarlyLeave, Departures
         Assert.Equal([1, 1, 1, 1, 2, 1, 1], counts);
+        Assert.Equal(app.Actor.Name, (await Build(ReportKind.Leaves)).Rows[0][9]);
         var full = await Build(ReportKind.Full, a);
         Assert.Equal((Day, Day.AddDays(2)), (full.From, full.To));
         Assert.Equal(["09:30", "16:00", "6.50", 0, 30, 60], full.Rows[0].Skip(5).Take(6));

@@ -167,8 +167,9 @@ public class PlatformJobsTests : IDisposable
         Assert.Equal(admin, await app.Db(db => db.Notifications.Where(n => n.Type == "subscription").Select(n => n.RecipientId).SingleAsync()));
         Assert.Equal(mails + 1, await OwnerMails());
 
+        await P(s => s.SetStatusAsync(c, CompanyStatus.Suspended, null, default));
         Assert.True(await Pay("tx2"));
-        Assert.Equal(company.SubscriptionEndsAt!.Value.AddMonths(3), (await CompanyRow()).SubscriptionEndsAt);
+        Assert.Equal((company.SubscriptionEndsAt!.Value.AddMonths(3), CompanyStatus.Active), ((await CompanyRow()).SubscriptionEndsAt, (await CompanyRow()).Status));
     }
 
     [Fact]
