@@ -169,7 +169,8 @@ public class PlatformJobsTests : IDisposable
 
         await P(s => s.SetStatusAsync(c, CompanyStatus.Suspended, null, default));
         Assert.True(await Pay("tx2"));
-        Assert.Equal((company.SubscriptionEndsAt!.Value.AddMonths(3), CompanyStatus.Active), ((await CompanyRow()).SubscriptionEndsAt, (await CompanyRow()).Status));
+        var paid = await CompanyRow();
+        Assert.Equal((company.SubscriptionEndsAt!.Value.AddMonths(3), CompanyStatus.Active), (paid.SubscriptionEndsAt, paid.Status));
     }
 
     [Fact]
