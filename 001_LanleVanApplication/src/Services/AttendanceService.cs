@@ -101,7 +101,6 @@ public class AttendanceService
             session = NewSession(employee, schedule, now);
             session.OutsideShiftWindow = schedule.OutsideWindow;
             session.DeviceLabel = request.DevicePlatform;
-            session.LateMinutes = ComputeLate(session, null);
         }
         else if (session == null)
             throw DomainException.Conflict("no_open_session", "لا توجد جلسة مفتوحة.");
@@ -152,8 +151,7 @@ public class AttendanceService
             ev.PhotoPath = await _files.SaveAsync($"companies/{CompanyId}/attendance/{employeeId}/{ev.Id}.jpg", request.Photo, ct);
         _db.AttendanceEvents.Add(ev);
 
-        if (type == AttendanceEventType.ClockOut) await ApplyDeparturesAsync(employeeId, session.BusinessDate, ct);
-        else await RecomputeDayAsync(employeeId, session.BusinessDate, ct);
+        await ApplyDeparturesAsync(employeeId, session.BusinessDate, ct);
         try
         {
             await _db.SaveChangesAsync(ct);
@@ -326,15 +324,16 @@ public class AttendanceService
     }
 
     /// <summary>
-    /// Lets the date's approved departures forgive the late and early-leave minutes they cover,
-    /// then recomputes the day. Nothing is saved.
+    /// Sets the late and early-leave minutes of the date's sessions, those added but not yet saved
+    /// included, less what the date's approved departures cover, then recomputes the day. Nothing
+    /// is saved.
     /// </summary>
     public async Task ApplyDeparturesAsync(Guid employeeId, DateOnly date, CancellationToken ct)
     {
         var departures = await _db.Departures
             .Where(d => d.EmployeeId == employeeId && d.Date == date && d.Status == LeaveStatus.Approved).ToListAsync(ct);
-        foreach (var session in await _db.AttendanceSessions
-                     .Where(s => s.EmployeeId == employeeId && s.BusinessDate == date).ToListAsync(ct))
+        await _db.AttendanceSessions.Where(s => s.EmployeeId == employeeId && s.BusinessDate == date).LoadAsync(ct);
+        foreach (var session in _db.AttendanceSessions.Local.Where(s => s.EmployeeId == employeeId && s.BusinessDate == date))
         {
             session.LateMinutes = ComputeLate(session, departures);
             session.EarlyLeaveMinutes = EarlyLeave(session, departures);

@@ -106,10 +106,10 @@ public class CorrectionService
             // reset here; an existing closed session never reaches this branch because of the
             // earlier check.
         }
-        // The late minutes follow the corrected clock-in, whether the session is closed or left open.
-        session.LateMinutes = AttendanceService.ComputeLate(session, null);
+        // The late and early-leave minutes follow the corrected times less the date's approved
+        // departures, whether the session is closed or left open.
         // Only the affected employee's day is recomputed (atomic session edit).
-        await _attendance.RecomputeDayAsync(employee.Id, session.BusinessDate, ct);
+        await _attendance.ApplyDeparturesAsync(employee.Id, session.BusinessDate, ct);
         _audit.Log(source == EventSource.Request ? "attendance.correction_request.applied" : "attendance.manual_correction",
             "AttendanceSession", session.Id, snap, new { session.ClockInAt, session.ClockOutAt, reason });
         _notifications.Notify(CompanyId, RecipientType.Employee, employee.Id, "attendance_corrected",

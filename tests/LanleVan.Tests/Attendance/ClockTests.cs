@@ -81,9 +81,11 @@ public class ClockTests : AttendanceFixture
     {
         var ali = await ArrangeAsync(new(GeofenceMode.Warn, WeekDays.None, false, false, true, true, 100));
         var carl = await EmployeeAsync("Carl", null);
+        await App.Run<DepartureService>(Co, d => d.CreateAsync(ali, Day, new(9, 0), new(10, 0), "errand", default));
         At(Start.AddHours(3));
         var late = await ClockAsync(ali, ClockIn);
-        Assert.True(late.Session.OutsideShiftWindow);
+        // The approved departure covers the first of the three late hours.
+        Assert.Equal((true, 120), (late.Session.OutsideShiftWindow, late.Session.LateMinutes));
         Assert.Single(late.Warnings);
         var free = await ClockAsync(carl, ClockIn);
         Assert.Equal((null, null, 0), (free.Session.ShiftName, free.Session.ScheduledStartUtc, free.Session.LateMinutes));

@@ -54,6 +54,10 @@ public sealed class CorrectionTests : JobTests
         Assert.Equal((At(8, 6), At(8, 15)), (day8.ClockInAt, day8.ClockOutAt));
         Assert.Equal(CorrectionStatus.Rejected, Assert.Single(await Cor(s => s.ListRequestsAsync(CorrectionStatus.Rejected, null, 10, default))).Status);
         Assert.False(await app.Db(db => db.AttendanceSessions.AnyAsync(s => s.BusinessDate == new DateOnly(2026, 3, 7))));
+        // A departure 09:00–10:00 approved before a manual entry from 10:00 leaves the session and the day on time.
+        await app.Run<DepartureService>(cid, s => s.CreateAsync(emp, new(2026, 3, 4), new(9, 0), new(10, 0), "errand", default));
+        var excused = await Apply(4, 7, 14);
+        Assert.Equal((0, 0), (excused.LateMinutes, (await app.Db(db => db.AttendanceDays.SingleAsync(d => d.BusinessDate == excused.BusinessDate))).LateMinutes));
     }
 
     [Fact]
