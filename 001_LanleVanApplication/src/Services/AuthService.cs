@@ -318,12 +318,14 @@ public class AuthService(
     {
         var email = Normalize.Email(rawEmail);
         var company = await _db.CompanyUsers.IgnoreQueryFilters()
+            .OrderBy(u => u.Email != email)
             .FirstOrDefaultAsync(u => (u.Email == email || u.RecoveryEmail == email)
                                       && u.DeletedAt == null && u.IsActive, ct);
         // Company users are searched first. A platform user is looked up only when no company user
-        // matches, by either the primary or the recovery e-mail.
+        // matches, by either the primary or the recovery e-mail. In each, the account whose login
+        // is the address comes before one that only lists it for recovery.
         var platform = company == null
-            ? await _db.PlatformUsers.FirstOrDefaultAsync(u => (u.Email == email || u.RecoveryEmail == email)
+            ? await _db.PlatformUsers.OrderBy(u => u.Email != email).FirstOrDefaultAsync(u => (u.Email == email || u.RecoveryEmail == email)
                                                                && u.IsActive, ct)
             : null;
         // Returns silently when nothing matches, so the caller cannot tell whether the address

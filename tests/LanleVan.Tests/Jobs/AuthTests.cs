@@ -59,8 +59,11 @@ public sealed class AuthTests : JobTests
     [Fact]
     public async Task Forgot_reset_change_admin_reset_and_privacy_consent()
     {
+        var (abc, abcAdmin) = await app.CompanyAsync("abc");
+        await app.Run<AccountSecurityService>(abc, s => s.SetRecoveryAsync(ActorType.CompanyUser, abcAdmin, "admin@acme.test", null, default));
         var (cid, admin) = await app.CompanyAsync();
         app.Tick();
+        // The account whose login is the address is reset, not the one that lists it for recovery.
         await Auth(null, a => a.ForgotPasswordAsync("Admin@acme.test", default));
         var token = await app.TokenSentTo("admin@acme.test");
         await Auth(null, a => a.ResetPasswordAsync(token, "Reset-pass-2", default));

@@ -156,7 +156,14 @@ public class PlatformJobsTests : IDisposable
         var quote = await app.Run<BillingService, CheckoutQuote>(c, s => s.QuoteAsync(pro.Id, 3, default));
         Assert.Equal((37.5m, "usd", c), (quote.AmountUsd, quote.Currency, quote.Company.Id));
 
-        Task<bool> Pay(string reference) => app.Run<BillingService, bool>(c, s => s.ActivateFromPaymentAsync(c, pro.Id, 3, 37.5m, "card", reference, default));
+        async Task<bool> Pay(string reference)
+        {
+            await using var scope = app.Scope(c);
+            var applied = await scope.ServiceProvider.GetRequiredService<BillingService>().ActivateFromPaymentAsync(c, pro.Id, 3, 37.5m, "card", reference, default);
+            // The rest of the request stays within its tenant.
+            Assert.False(scope.ServiceProvider.GetRequiredService<ICurrentTenant>().BypassFilter);
+            return applied;
+        }
         Task<int> OwnerMails() => app.Db(db => db.OutboundEmails.CountAsync(e => e.To == TestApp.OwnerEmail));
         var mails = await OwnerMails();
         Assert.True(await Pay("tx1"));
