@@ -140,7 +140,9 @@ public class BackupMirror
             _status.LastError = null;
             if (copied > 0) _logger.LogInformation("Backup: {Count} files copied", copied);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        // Only the host's own stop ends the pass silently; a request that outlasts the client's
+        // timeout is a failed pass like any other, retried on the next one.
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _status.LastError = ex.Message;
             _logger.LogWarning("Backup pass failed (will retry): {Error}", ex.Message);

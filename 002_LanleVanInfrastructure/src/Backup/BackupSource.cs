@@ -89,8 +89,10 @@ public class BackupSource
         {
             from.Open(); to.Open();
             // Both connections close before the stream opens, so the finished copy is fully
-            // written and no handle still holds it.
-            from.BackupDatabase(to);
+            // written and no handle still holds it. A failed copy closes and removes its
+            // half-written temp file before the error goes on.
+            try { from.BackupDatabase(to); }
+            catch { to.Close(); File.Delete(temp); throw; }
         }
         // DeleteOnClose removes the temp file when the caller disposes the stream.
         return new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read, 81_920, FileOptions.DeleteOnClose);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -120,7 +121,14 @@ public sealed class HostEndpointsTests : IDisposable
     {
         await _app.SaveAsync("docs/a.txt", "hello");
         using var mirror = new WebHost();
-        var copied = await mirror.Services.GetRequiredService<BackupMirror>().RunOnceAsync(_app.Client(), default);
+        var backup = mirror.Services.GetRequiredService<BackupMirror>();
+        // A source that does not answer within the client's timeout fails the pass, to be retried.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using (var slow = new HttpClient { BaseAddress = new($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/"), Timeout = TimeSpan.FromMilliseconds(300) })
+            Assert.Equal(0, await backup.RunOnceAsync(slow, default));
+        Assert.NotNull(mirror.Services.GetRequiredService<BackupMirrorStatus>().LastError);
+        var copied = await backup.RunOnceAsync(_app.Client(), default);
 
         Assert.Equal(1, copied);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(mirror.Root, "storage", "docs", "a.txt")));
