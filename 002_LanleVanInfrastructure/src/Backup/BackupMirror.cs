@@ -142,7 +142,7 @@ public class BackupMirror
         }
         // Only the host's own stop ends the pass silently; a request that outlasts the client's
         // timeout is a failed pass like any other, retried on the next one.
-        catch (Exception ex) when (!ct.IsCancellationRequested)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _status.LastError = ex.Message;
             _logger.LogWarning("Backup pass failed (will retry): {Error}", ex.Message);
