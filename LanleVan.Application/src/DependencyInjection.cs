@@ -8,7 +8,6 @@ public static class DependencyInjection
 {
     public static IServiceCollection AddApplication(this IServiceCollection services)
     {
-        // --- v1.2.0 SaaS services ---
         services.AddScoped<AuditService>();
         services.AddScoped<NotificationService>();
         services.AddScoped<SupportService>();
@@ -33,7 +32,6 @@ public static class DependencyInjection
         services.AddScoped<PlatformService>();
         services.AddScoped<AccountSecurityService>();
         services.AddScoped<PlatformUserService>();
-        // v1.2 SaaS ops
         services.AddScoped<DashboardService>();
         services.AddScoped<ReportCenterService>();
         services.AddScoped<ApiKeyService>();

@@ -317,20 +317,20 @@ public class AuthService(
     public async Task ForgotPasswordAsync(string rawEmail, CancellationToken ct)
     {
         var email = Normalize.Email(rawEmail);
-        var company = await _db.CompanyUsers.IgnoreQueryFilters()
+        var companyUser = await _db.CompanyUsers.IgnoreQueryFilters()
             .OrderBy(u => u.Email != email)
             .FirstOrDefaultAsync(u => (u.Email == email || u.RecoveryEmail == email)
                                       && u.DeletedAt == null && u.IsActive, ct);
         // Company users are searched first. A platform user is looked up only when no company user
         // matches, by either the primary or the recovery e-mail. In each, the account whose login
         // is the address comes before one that only lists it for recovery.
-        var platform = company == null
+        var platformUser = companyUser == null
             ? await _db.PlatformUsers.OrderBy(u => u.Email != email).FirstOrDefaultAsync(u => (u.Email == email || u.RecoveryEmail == email)
                                                                && u.IsActive, ct)
             : null;
         // Returns silently when nothing matches, so the caller cannot tell whether the address
         // exists.
-        if (company == null && platform == null) return;
+        if (companyUser == null && platformUser == null) return;
 
         var now = Now;
         // Only the SHA-256 hash of the token is stored. The raw value exists only in the link sent
@@ -339,8 +339,8 @@ public class AuthService(
         _db.AuthTokens.Add(new AuthToken
         {
             Purpose = AuthTokenPurpose.PasswordReset,
-            SubjectType = company != null ? ActorType.CompanyUser : ActorType.PlatformUser,
-            SubjectId = company?.Id ?? platform!.Id,
+            SubjectType = companyUser != null ? ActorType.CompanyUser : ActorType.PlatformUser,
+            SubjectId = companyUser?.Id ?? platformUser!.Id,
             TokenHash = Tokens.Sha256(raw),
             ExpiresAt = now.AddMinutes(_options.PasswordResetTokenMinutes),
             CreatedAt = now,
@@ -348,12 +348,12 @@ public class AuthService(
         await _db.SaveChangesAsync(ct);
 
         // الرابط يُرسل دائماً إلى البريد الإلكتروني
-        var emailAddr = company?.Email ?? platform!.Email;
-        var recoveryEmail = company?.RecoveryEmail ?? platform?.RecoveryEmail;
+        var emailAddr = companyUser?.Email ?? platformUser!.Email;
+        var recoveryEmail = companyUser?.RecoveryEmail ?? platformUser?.RecoveryEmail;
         // A phone number is used only once it has been verified. Otherwise no SMS is sent.
-        var phone = (company?.PhoneVerifiedAt ?? platform?.PhoneVerifiedAt) == null
+        var phone = (companyUser?.PhoneVerifiedAt ?? platformUser?.PhoneVerifiedAt) == null
             ? null
-            : company?.RecoveryPhone ?? platform?.RecoveryPhone;
+            : companyUser?.RecoveryPhone ?? platformUser?.RecoveryPhone;
 
         // The token is escaped so it survives as a query-string value.
         var link = $"{_urls.BaseUrl}/reset-password?token={Uri.EscapeDataString(raw)}";
@@ -396,7 +396,7 @@ public class AuthService(
         // empty and matches nothing valid.
         var hash = Tokens.Sha256(rawToken ?? "");
         var token = await _db.AuthTokens.FirstOrDefaultAsync(
-            t => t.TokenHash == hash && (int)t.Purpose == (int)AuthTokenPurpose.PasswordReset, ct);
+            t => t.TokenHash == hash && t.Purpose == AuthTokenPurpose.PasswordReset, ct);
         // Tokens are single-use and expire. A token already marked used or past ExpiresAt is
         // rejected with the same message as an unknown one.
         if (token == null || token.UsedAt != null || token.ExpiresAt < now)

@@ -16,10 +16,10 @@ public class CorrectionService
     private readonly AttendanceService _attendance;
     private readonly NotificationService _notifications;
     private readonly AuditService _audit;
-    private readonly System.TimeProvider _clock;
+    private readonly TimeProvider _clock;
 
     public CorrectionService(IAppDbContext db, ICurrentTenant tenant, ICurrentActor actor,
-        AttendanceService attendance, NotificationService notifications, AuditService audit, System.TimeProvider clock)
+        AttendanceService attendance, NotificationService notifications, AuditService audit, TimeProvider clock)
     { _db = db; _tenant = tenant; _actor = actor; _attendance = attendance; _notifications = notifications; _audit = audit; _clock = clock; }
 
     private Guid CompanyId => _tenant.CompanyId ?? throw DomainException.Forbidden("لا توجد شركة محددة.");
@@ -81,7 +81,7 @@ public class CorrectionService
 
         _db.AttendanceEvents.Add(new AttendanceEvent
         {
-            CompanyId = CompanyId, SessionId = session!.Id, Session = session, EmployeeId = employee.Id, Type = AttendanceEventType.ClockIn,
+            CompanyId = CompanyId, SessionId = session.Id, Session = session, EmployeeId = employee.Id, Type = AttendanceEventType.ClockIn,
             ServerTime = input.ClockInUtc, GeofenceResult = GeofenceResult.NotApplicable,
             Source = source, CreatedByUserId = _actor.Id, Reason = reason,
             IpAddress = _actor.IpAddress, CreatedAt = now,

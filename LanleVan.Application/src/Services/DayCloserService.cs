@@ -146,8 +146,8 @@ public class DayCloserService
                 if (shift is null) continue;
                 // A group without a location, or whose location has no time zone, uses the company
                 // zone.
-                var loc = TimeZones.Find(assignment!.AccessGroup.Location?.TimeZone ?? company.TimeZone);
-                var w = ShiftWindow.For(shift, date, loc);
+                var zone = TimeZones.Find(assignment!.AccessGroup.Location?.TimeZone ?? company.TimeZone);
+                var w = ShiftWindow.For(shift, date, zone);
                 // The day is settled only an hour after the shift ends in its own zone. For
                 // example, a 17:00 end at UTC+3 is 14:00 UTC, so nothing is written before 15:00
                 // UTC.

@@ -119,10 +119,10 @@ public class DepartureService
     // Validations + computes FromUtc/ToUtc from the company time zone (an end before its start ⇒ it crosses midnight).
     private async Task<Departure> BuildAsync(Guid employeeId, DateOnly date, TimeOnly from, TimeOnly to, string? reason, LeaveStatus status, bool limitDates, CancellationToken ct)
     {
-        var text = Trim(reason, 500);
+        var trimmedReason = Trim(reason, 500);
         // Blank or whitespace reasons become null here, and fewer than three characters after
         // trimming is rejected.
-        if (text is null || text.Length < 3) throw DomainException.Validation("اكتب سبب المغادرة.");
+        if (trimmedReason is null || trimmedReason.Length < 3) throw DomainException.Validation("اكتب سبب المغادرة.");
         if (from == to) throw DomainException.Validation("وقت نهاية المغادرة يجب أن يختلف عن وقت بدايتها.");
         var employee = await _db.Employees.FirstOrDefaultAsync(e => e.Id == employeeId, ct) ?? throw DomainException.NotFound("الموظف");
         var company = await _db.Companies.FirstAsync(c => c.Id == CompanyId, ct);
@@ -146,7 +146,7 @@ public class DepartureService
         if (await _db.Leaves.AnyAsync(l => l.EmployeeId == employeeId && l.Status == LeaveStatus.Approved && l.FromDate <= date && l.ToDate >= date, ct))
             throw DomainException.Conflict("overlap", "توجد إجازة موافق عليها في هذا اليوم.");
         await EnsureNoOverlapAsync(employeeId, fromUtc, toUtc, null, ct);
-        return new Departure { CompanyId = CompanyId, EmployeeId = employeeId, Employee = employee, Date = date, FromTime = from, ToTime = to, FromUtc = fromUtc, ToUtc = toUtc, Reason = text, Status = status, CreatedAt = Now };
+        return new Departure { CompanyId = CompanyId, EmployeeId = employeeId, Employee = employee, Date = date, FromTime = from, ToTime = to, FromUtc = fromUtc, ToUtc = toUtc, Reason = trimmedReason, Status = status, CreatedAt = Now };
     }
 
     private async Task EnsureNoOverlapAsync(Guid employeeId, DateTime fromUtc, DateTime toUtc, Guid? excludeId, CancellationToken ct)

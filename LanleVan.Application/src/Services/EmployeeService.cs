@@ -61,8 +61,8 @@ public class EmployeeService
         // Total is counted on the filtered query before paging, so it reflects all matches, not
         // just the page.
         var total = await query.CountAsync(ct);
-        var (p, s2) = Paging.Clamp(page, pageSize);
-        var employees = await query.OrderBy(e => e.EmployeeNumber).Skip(p).Take(s2).ToListAsync(ct);
+        var (skip, take) = Paging.Clamp(page, pageSize);
+        var employees = await query.OrderBy(e => e.EmployeeNumber).Skip(skip).Take(take).ToListAsync(ct);
 
         var ids = employees.Select(e => e.Id).ToList();
         // Only the assignment active today (UTC) is shown; if several match, the first returned is
@@ -514,12 +514,12 @@ public class EmployeeService
                 // Each row goes through CreateAsync, so it gets its own transaction, number
                 // reservation and plan check; a DomainException on one row is recorded and the
                 // loop continues with the next.
-                var created1 = await CreateAsync(input, string.IsNullOrEmpty(password) ? null : password, groupId,
+                var createdEmployee = await CreateAsync(input, string.IsNullOrEmpty(password) ? null : password, groupId,
                     joined ?? today, ct);
                 created++;
                 // Row numbers are reported one-based counting the header, so the first data row
                 // (index 1) is reported as row 2, matching what a spreadsheet shows.
-                results.Add(new ImportRowResult(i + 1, true, "تمت الإضافة", created1.Employee.EmployeeNumber, created1.TempPassword));
+                results.Add(new ImportRowResult(i + 1, true, "تمت الإضافة", createdEmployee.Employee.EmployeeNumber, createdEmployee.TempPassword));
             }
             catch (DomainException ex)
             {

@@ -174,8 +174,8 @@ public class LicenseService
         // columns.
         if (machine != null) license.MachineName = machine.Length > 100 ? machine[..100] : machine;
         if (version != null) license.AppVersion = version.Length > 40 ? version[..40] : version;
-        if (pushed is int p1) license.LastPushedRows = p1;
-        if (pulled is int p2) license.LastPulledRows = p2;
+        if (pushed is int pushedRows) license.LastPushedRows = pushedRows;
+        if (pulled is int pulledRows) license.LastPulledRows = pulledRows;
         // Unlike the other fields, the error is always overwritten, so a call with null clears the
         // previous error.
         license.LastSyncError = error == null ? null : (error.Length > 500 ? error[..500] : error);

@@ -133,7 +133,7 @@ public class LocalEditionService : ILocalEdition
         var peek = LicenseCodec.Peek(licenseText)
             ?? throw DomainException.Validation("صيغة الترخيص غير صحيحة.");
 
-        var central = (string.IsNullOrWhiteSpace(centralUrl) ? peek.CentralUrl : centralUrl!)
+        var central = (string.IsNullOrWhiteSpace(centralUrl) ? peek.CentralUrl : centralUrl)
             .Trim().TrimEnd('/');
         if (string.IsNullOrWhiteSpace(central)) central = _options.Value.CentralUrl.TrimEnd('/');
         if (!Uri.TryCreate(central, UriKind.Absolute, out _))

@@ -3,7 +3,7 @@ using System;
 namespace LanleVan.Application.Services;
 
 /// <summary>
-/// 手動修正的打卡紀錄: 員工、營業日、上下班時間 (UTC) 與原因。
+/// A manually corrected attendance record: the employee, the business date, the clock-in and clock-out times (UTC) and the reason.
 /// </summary>
 public record ManualCorrection(
     Guid EmployeeId,

@@ -48,7 +48,7 @@ public class PlatformNotifier
         // language, which is the primary owner's because of the ordering above, or null when there
         // are no owners.
         if (support.Length > 0 &&
-            !owners.Any(r => string.Equals(r.Item1, support, StringComparison.OrdinalIgnoreCase)))
+            !owners.Any(r => string.Equals(r.Email, support, StringComparison.OrdinalIgnoreCase)))
             owners.Add((support, ownerRows.FirstOrDefault()?.Language));
 
         // The link is appended to BaseUrl as-is, so it is expected to be a path relative to the

@@ -170,7 +170,7 @@ public class ReportCenterService
 
         if (kind == ReportKind.Absence)
         {
-            var rowsA = rowsData.Select(x =>
+            var absenceRows = rowsData.Select(x =>
             {
                 var emp = employees[x.EmployeeId];
                 return new List<object?>
@@ -188,7 +188,7 @@ public class ReportCenterService
                 .Select(g => $"{employees[g.Key].FullName} ({g.Count()})");
             return new ReportTable(kind, title, from, to,
                 Headers: ["التاريخ", "رقم الموظف", "الاسم", "القسم", "المسمى الوظيفي", "الهاتف"],
-                Rows: rowsA,
+                Rows: absenceRows,
                 Summaries: [("أيام الغياب", rowsData.Count.ToString()),
                     ("عدد الموظفين الغائبين", rowsData.Select(x => x.EmployeeId).Distinct().Count().ToString()),
                     ("الأكثر غياباً", string.Join("، ", topAbsentees))]);

@@ -57,7 +57,7 @@ public class RetentionService
             foreach (var e in events)
             {
                 try { await _storage.DeleteAsync(e.PhotoPath, ct); e.PhotoPath = null; done++; }
-                catch (Exception ex) { _logger.LogWarning(ex, "Could not delete photo {Path}", e.PhotoPath! ); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Could not delete photo {Path}", e.PhotoPath); }
             }
             // Only saved when something changed, so a batch where every delete failed writes
             // nothing.

@@ -74,7 +74,7 @@ public class BackupMirror
         {
             // A manifest comes in portions, so a mass photo upload costs
             // another round trip instead of one huge answer.
-            for (var pass = 0; pass < 1_000; pass++)
+            for (var portion = 0; portion < 1_000; portion++)
             {
                 ct.ThrowIfCancellationRequested();
                 var manifest = await http.GetFromJsonAsync<BackupManifest>(
@@ -83,7 +83,7 @@ public class BackupMirror
 
                 // The database is checked only on the first portion, once per pass, and only when
                 // its stamp has changed since the last download.
-                if (pass == 0 && manifest.Database is { } database && database.Stamp != state.DatabaseStamp)
+                if (portion == 0 && manifest.Database is { } database && database.Stamp != state.DatabaseStamp)
                 {
                     await DownloadAsync(http, "api/v1/backup/database", _layout.ReplicaPath, ct);
                     // Old log and shared-memory files belong to the replaced database and must not
